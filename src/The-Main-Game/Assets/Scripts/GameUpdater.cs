@@ -1,0 +1,209 @@
+using System.Collections;
+using System.IO;
+using System.Diagnostics;
+using System;
+using UnityEngine;
+using UnityEngine.Networking;
+using TMPro;
+using UnityEngine.UI;
+using System.Threading.Tasks;
+using System.Net;
+using System.IO.Compression;
+
+
+public class GameUpdater : MonoBehaviour
+{
+    public Image splashImage; // Компонент Image для отображения заставки
+    public TextMeshProUGUI version_txt; // текст версии
+    public TextMeshProUGUI description_txt; // текст описания 
+    public Button updateButton; // Кнопка для запуска обновления
+    public Button playButton; // Кнопка для запуска игры
+
+    public string installationPath; // Путь к папке с игрой
+
+    public Slider progressBar; // Компонент Slider для отображения прогресса
+    public TextMeshProUGUI progressText; // TextMeshProUGUI для отображения процента загрузки
+    private string splashImageUrl; // URL заставки
+    private string versionUrl; // URL для проверки версии
+    private string descriptionUrl; // Описание обновления
+    private string updateUrl; // URL для загрузки обновления
+
+    private string currentVersion = "0.0.1"; // Текущая версия игры
+    private string localUpdatePath; // Путь для сохранения скачанного файла
+    private string extractPath; // Путь для распаковки обновления
+    public string currentGame = "The-Main-Game"; // Название игры
+    void Start()
+    {
+        // Опрашивает вводные данные текущей игры
+        CheckForGame();
+    }
+
+    /// <summary>
+    /// Метод при нажатии кнопки, который загружает данные из git
+    /// </summary>
+    /// <param name="GameName"> Название игры </param>
+    public async void SetMainGame(string GameName)
+    {
+        currentGame = GameName; // устанавливаем название игры
+        CheckForGame(); // загружаем данные
+        await LoadImageFromUrlAsync(); // подгружаем логотип
+    }
+
+    /// <summary>
+    /// Опрашивает вводные данные
+    /// </summary>
+    async void CheckForGame()
+    {
+        // Устанавливаем параметры 
+        versionUrl = "https://raw.githubusercontent.com/Velmeno/" + currentGame + "/main/version.txt";
+        descriptionUrl = "https://raw.githubusercontent.com/Velmeno/" + currentGame + "/main/description.txt";
+        updateUrl = "https://github.com/Velmeno/" + currentGame + "/releases/latest/download/" + currentGame + ".zip"; // URL для загрузки обновления
+        splashImageUrl = "https://raw.githubusercontent.com/Velmeno/" + currentGame + "/main/splash.png";
+
+        //Ожидание подгрузки картинки
+        await LoadImageFromUrlAsync();
+
+        //Получение рабочей папки
+        string directoryPath = new DirectoryInfo(new DirectoryInfo(Application.dataPath).Parent.ToString()).Parent.ToString();
+
+        // Устанавливаем параметры пути
+        localUpdatePath = directoryPath + "/" + currentGame + ".zip";
+        extractPath = directoryPath + "/" + currentGame;
+
+        string updateVersionPath = directoryPath + "/" + currentGame + "/version.txt";
+
+        if (File.Exists(updateVersionPath))
+        {
+            currentVersion = File.ReadAllText(updateVersionPath);
+            version_txt.text = "Version: " + currentVersion;
+            StartCoroutine(CheckForUpdate());
+            playButton.interactable = true;
+        }
+        else
+        {
+            version_txt.text = "Игра не установлена или не удается определить её версию";
+            UnityEngine.Debug.Log("Игра не установлена или не удается определить её версию");
+            playButton.interactable = false;
+
+        }
+    }
+
+    /// <summary> Проверяет, доступна ли новая версия
+    /// </summary>
+    /// <returns></returns>
+    IEnumerator CheckForUpdate()
+    {
+
+        using (System.Net.WebClient client = new System.Net.WebClient())
+        {
+            string latestVersion = client.DownloadString(versionUrl).Trim();
+            description_txt.text = client.DownloadString(descriptionUrl).Trim();
+            if (latestVersion != currentVersion)
+            {
+                version_txt.text = "Version: " + currentVersion + " Доступно новое обновление: " + latestVersion;
+                updateButton.interactable = true;
+                updateButton.GetComponentInChildren<TextMeshProUGUI>().color = Color.white;
+                UnityEngine.Debug.Log("Доступно новое обновление: " + latestVersion);
+                yield return new WaitForSeconds(1);
+            }
+            else
+            {
+                updateButton.interactable = false;
+                updateButton.GetComponentInChildren<TextMeshProUGUI>().color = Color.black;
+                UnityEngine.Debug.Log("У вас последняя версия игры.");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Обновление файлов до последней версии
+    /// </summary>
+    public void StartUpdate() => StartCoroutine(DownloadUpdate());
+
+    IEnumerator DownloadUpdate()
+    {
+        progressBar.gameObject.SetActive(true);
+        progressText.gameObject.SetActive(true);
+        UnityEngine.Debug.Log("Загрузка обновления...");
+        using (WebClient client = new WebClient())
+        {
+            client.DownloadProgressChanged += (sender, e) =>
+            {
+                progressBar.value = e.ProgressPercentage; // Обновляем прогресс-бар
+                progressText.text = e.ProgressPercentage.ToString() + "%"; // Обновляем текст процента
+            };
+            client.DownloadFileCompleted += (sender, e) =>
+            {
+                UnityEngine.Debug.Log("Обновление загружено. Распаковка...");
+                UnzipUpdate(localUpdatePath, extractPath); // Распаковываем файлы
+            };
+            Task downloadTask = client.DownloadFileTaskAsync(new Uri(updateUrl), localUpdatePath);
+            yield return new WaitUntil(() => downloadTask.IsCompleted);
+        }
+    }
+
+    /// <summary>
+    /// Устанавлевает файлы
+    /// </summary>
+    /// <param name="zipPath"> Путь файла</param>
+    /// <param name="extractPath"> Путь, по которому нужно создать папку с игрой</param>
+    void UnzipUpdate(string zipPath, string extractPath)
+    {
+        // Удаляем старую папку перед распаковкой, если она существует
+        if (Directory.Exists(extractPath))
+        {
+            Directory.Delete(extractPath, true);
+        }
+        // Распаковываем файлы в указанную папку
+        ZipFile.ExtractToDirectory(zipPath, extractPath);
+
+
+        UnityEngine.Debug.Log("Обновление установлено.");
+        progressBar.gameObject.SetActive(false);
+        progressText.gameObject.SetActive(false);
+        CheckForGame();
+    }
+
+    /// <summary>
+    /// Запускает и закрывает прошлый файл
+    /// </summary>
+    public void StartGame()
+    {
+        // Закрываем игру
+        Application.Quit();
+        Process.Start(extractPath + "/" + currentGame);
+    }
+
+    /// <summary>
+    /// Получает указанное в url изображение
+    /// </summary>
+    private async Task LoadImageFromUrlAsync()
+    {
+        using (UnityWebRequest request = UnityWebRequestTexture.GetTexture(splashImageUrl))
+        {
+            // Отправляем запрос
+            var operation = request.SendWebRequest();
+
+            // Ждем завершения загрузки
+            while (!operation.isDone)
+            {
+                await Task.Yield(); // Ждем следующий кадр
+            }
+
+            // Проверяем на ошибки
+            if (request.result != UnityWebRequest.Result.Success)
+            {
+                UnityEngine.Debug.LogError("Ошибка загрузки изображения: " + request.error);
+            }
+            else
+            {
+                // Получаем текстуру
+                Texture2D texture = ((DownloadHandlerTexture)request.downloadHandler).texture;
+
+                // Создаем спрайт из текстуры и устанавливаем его в Image
+                Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                splashImage.sprite = sprite;
+            }
+        }
+    }
+}
