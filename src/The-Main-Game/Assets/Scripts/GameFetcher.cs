@@ -14,7 +14,7 @@ public class GameFetcher : MonoBehaviour
 
     public string gamesList = "game1 game2 game3";
 
-    private string versionUrl = "https://raw.githubusercontent.com/Velmeno/Velmeno-Game-launcher/main/version.txt"; // Ссылка на файл версии
+    public string versionUrl = "https://raw.githubusercontent.com/Velmeno/Velmeno-Game-launcher/main/version.txt"; // Ссылка на файл версии
     private string localVersionPath; // Путь к локальному файлу версии
 
     public string currVersion = "";

@@ -32,6 +32,8 @@ public class GameUpdater : MonoBehaviour
     private string localUpdatePath; // Путь для сохранения скачанного файла
     private string extractPath; // Путь для распаковки обновления
     public string currentGame = "The-Main-Game"; // Название игры
+    public string rawUrl = "https://raw.githubusercontent.com/Velmeno/"; // Адрес файлов репозиториев игр
+    public string releasesUrl = "https://github.com/Velmeno/"; // Адрес релизов игр
     void Start()
     {
         // Опрашивает вводные данные текущей игры
@@ -55,10 +57,10 @@ public class GameUpdater : MonoBehaviour
     async void CheckForGame()
     {
         // Устанавливаем параметры 
-        versionUrl = "https://raw.githubusercontent.com/Velmeno/" + currentGame + "/main/version.txt";
-        descriptionUrl = "https://raw.githubusercontent.com/Velmeno/" + currentGame + "/main/description.txt";
-        updateUrl = "https://github.com/Velmeno/" + currentGame + "/releases/latest/download/" + currentGame + ".zip"; // URL для загрузки обновления
-        splashImageUrl = "https://raw.githubusercontent.com/Velmeno/" + currentGame + "/main/splash.png";
+        versionUrl = rawUrl + currentGame + "/main/version.txt";
+        descriptionUrl = rawUrl + currentGame + "/main/description.txt";
+        updateUrl = releasesUrl + currentGame + "/releases/latest/download/" + currentGame + ".zip"; // URL для загрузки обновления
+        splashImageUrl = rawUrl + currentGame + "/main/splash.png";
 
         //Ожидание подгрузки картинки
         await LoadImageFromUrlAsync();
