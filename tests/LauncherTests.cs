@@ -48,6 +48,8 @@ public class LauncherTests : IDisposable
             {
                 var context = await listener.GetContextAsync();
                 var file = folder + context.Request.Url.AbsolutePath;
+                if (file.EndsWith(".zip"))
+                    await Task.Delay(500); // загрузка идёт дольше кадров
                 if (File.Exists(file))
                     context.Response.Close(File.ReadAllBytes(file), false);
                 else
@@ -79,7 +81,7 @@ public class LauncherTests : IDisposable
     {
         var scene = Start();
         Assert.Equal(new[] { "The-Main-Game", "Second-Game" }, scene.Games().Select(Scene.Label));
-        Assert.Equal("1.0 The-Main-Game Second-Game", File.ReadAllText(saved));
+        Assert.Equal("1.0 The-Main-Game Second-Game\n", File.ReadAllText(saved));
         scene.Click("Second-Game");
         Assert.Equal("Second-Game", scene.updater.currentGame);
         Assert.Equal(32, scene.updater.splashImage.sprite.rect.width);
@@ -97,6 +99,8 @@ public class LauncherTests : IDisposable
         Assert.True(updater.updateButton.interactable && updater.playButton.interactable);
         Assert.Equal(Color.white, updater.updateButton.GetComponentInChildren<TextMeshProUGUI>().color);
         Assert.Equal(64, updater.splashImage.sprite.rect.width);
+        Install("1.2\n");
+        Assert.False(Start().updater.updateButton.interactable);
     }
 
     [Fact]
@@ -114,6 +118,20 @@ public class LauncherTests : IDisposable
         Assert.True(updater.playButton.interactable);
         Assert.False(updater.updateButton.interactable);
         Assert.Equal(Color.black, updater.updateButton.GetComponentInChildren<TextMeshProUGUI>().color);
+        scene.Click("Second-Game");
+        Assert.True(updater.updateButton.interactable);
+        updater.releasesUrl = github + "missing/";
+        Install("1.1");
+        scene.Click("The-Main-Game");
+        Assert.True(Task.Run(() => scene.Click("Update")).Wait(10000));
+        Assert.Equal("1.1", File.ReadAllText(root + "/The-Main-Game/version.txt"));
+        updater.releasesUrl = github;
+        scene.Click("The-Main-Game");
+        File.WriteAllText(Directory.CreateDirectory(root + "/Second-Game").FullName + "/version.txt", "0.3");
+        scene.loop.Post(_ => updater.StartUpdate(), null);
+        Assert.True(Task.Run(() => scene.Click("Second-Game")).Wait(10000));
+        Assert.Equal("0.3", File.ReadAllText(root + "/Second-Game/version.txt"));
+        Assert.Equal("1.2", File.ReadAllText(root + "/The-Main-Game/version.txt"));
     }
 
     [Fact]
@@ -137,18 +155,22 @@ public class LauncherTests : IDisposable
     public void WithoutConnectionOnlyTheSavedListIsShown()
     {
         var offline = Address();
+        Install("1.1");
         Assert.Empty(Start(offline).Games());
         Assert.Contains("Error: Не удалось подключиться к интернету, и локальный файл версии отсутствует.", log.ToString());
         File.WriteAllText(saved, "0.9 Saved-Game");
         Assert.Equal(new[] { "Saved-Game" }, Start(offline).Games().Select(Scene.Label));
+        Assert.Contains("Warning: Не удалось проверить обновление: Connection refused", log.ToString());
     }
 
     [Fact]
-    public void OlderRemoteListKeepsTheSavedOne()
+    public void SavedListIsReplacedOnlyByANewerRemoteList()
     {
         File.WriteAllText(saved, "2.0 Saved-Game");
         Assert.Equal(new[] { "Saved-Game" }, Start().Games().Select(Scene.Label));
         Assert.Equal("2.0 Saved-Game", File.ReadAllText(saved));
+        File.WriteAllText(Directory.CreateDirectory(root + "/list/Velmeno-Game-launcher/main").FullName + "/version.txt", "10.0 New-Game");
+        Assert.Equal(new[] { "New-Game" }, Start(Serve(root + "/list")).Games().Select(Scene.Label));
     }
 
     [Fact]

@@ -104,8 +104,10 @@ public class GameFetcher : MonoBehaviour
         {
             string localVersion = GetLocalVersion();
 
-            // Сравнение версий
-            if (string.Compare(remoteVersion.Split(' ')[0].Trim(), localVersion.Split(' ')[0].Trim()) > 0)
+            // Сравнение версий по числам: 1.10 новее 1.9
+            Version.TryParse(remoteVersion.Split(' ')[0].Trim(), out Version remote);
+            Version.TryParse(localVersion.Split(' ')[0].Trim(), out Version local);
+            if (remote > local)
             {
                 UnityEngine.Debug.Log("Обновление версии: " + remoteVersion);
                 UpdateLocalVersion(remoteVersion);
@@ -140,7 +142,7 @@ public class GameFetcher : MonoBehaviour
     /// </summary>
     void CreateButtons()
     {
-        gamesList = ExtractGames(currVersion);
+        gamesList = ExtractGames(currVersion.Trim());
         UnityEngine.Debug.Log(currVersion);
         string[] gameDetails = gamesList.Split(' ');
 

@@ -76,7 +76,7 @@ public class GameUpdater : MonoBehaviour
 
         if (File.Exists(updateVersionPath))
         {
-            currentVersion = File.ReadAllText(updateVersionPath);
+            currentVersion = File.ReadAllText(updateVersionPath).Trim();
             version_txt.text = "Version: " + currentVersion;
             StartCoroutine(CheckForUpdate());
             playButton.interactable = true;
@@ -86,7 +86,9 @@ public class GameUpdater : MonoBehaviour
             version_txt.text = "Игра не установлена или не удается определить её версию";
             UnityEngine.Debug.Log("Игра не установлена или не удается определить её версию");
             playButton.interactable = false;
-
+            // Игру можно установить кнопкой обновления
+            updateButton.interactable = true;
+            updateButton.GetComponentInChildren<TextMeshProUGUI>().color = Color.white;
         }
     }
 
@@ -98,8 +100,18 @@ public class GameUpdater : MonoBehaviour
 
         using (System.Net.WebClient client = new System.Net.WebClient())
         {
-            string latestVersion = client.DownloadString(versionUrl).Trim();
-            description_txt.text = client.DownloadString(descriptionUrl).Trim();
+            // Загружаем, не останавливая главный поток
+            Task<string> versionTask = client.DownloadStringTaskAsync(versionUrl);
+            yield return new WaitUntil(() => versionTask.IsCompleted);
+            Task<string> descriptionTask = client.DownloadStringTaskAsync(descriptionUrl);
+            yield return new WaitUntil(() => descriptionTask.IsCompleted);
+            if (versionTask.IsFaulted || descriptionTask.IsFaulted)
+            {
+                UnityEngine.Debug.LogWarning("Не удалось проверить обновление: " + (versionTask.Exception ?? descriptionTask.Exception).InnerException.Message);
+                yield break;
+            }
+            string latestVersion = versionTask.Result.Trim();
+            description_txt.text = descriptionTask.Result.Trim();
             if (latestVersion != currentVersion)
             {
                 version_txt.text = "Version: " + currentVersion + " Доступно новое обновление: " + latestVersion;
@@ -127,6 +139,7 @@ public class GameUpdater : MonoBehaviour
         progressBar.gameObject.SetActive(true);
         progressText.gameObject.SetActive(true);
         UnityEngine.Debug.Log("Загрузка обновления...");
+        string zipPath = localUpdatePath, gamePath = extractPath; // Пути этой игры, даже если за время загрузки выбрана другая
         using (WebClient client = new WebClient())
         {
             client.DownloadProgressChanged += (sender, e) =>
@@ -136,10 +149,16 @@ public class GameUpdater : MonoBehaviour
             };
             client.DownloadFileCompleted += (sender, e) =>
             {
+                // Загрузка не удалась: установленная игра остаётся как есть
+                if (e.Error != null)
+                {
+                    UnityEngine.Debug.LogError("Ошибка загрузки обновления: " + e.Error.Message);
+                    return;
+                }
                 UnityEngine.Debug.Log("Обновление загружено. Распаковка...");
-                UnzipUpdate(localUpdatePath, extractPath); // Распаковываем файлы
+                UnzipUpdate(zipPath, gamePath); // Распаковываем файлы
             };
-            Task downloadTask = client.DownloadFileTaskAsync(new Uri(updateUrl), localUpdatePath);
+            Task downloadTask = client.DownloadFileTaskAsync(new Uri(updateUrl), zipPath);
             yield return new WaitUntil(() => downloadTask.IsCompleted);
         }
     }
