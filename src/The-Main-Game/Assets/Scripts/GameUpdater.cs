@@ -66,7 +66,7 @@ public class GameUpdater : MonoBehaviour
         await LoadImageFromUrlAsync();
 
         //Получение рабочей папки
-        string directoryPath = new DirectoryInfo(new DirectoryInfo(Application.dataPath).Parent.ToString()).Parent.ToString();
+        string directoryPath = new DirectoryInfo(Application.dataPath).Parent.Parent.ToString();
 
         // Устанавливаем параметры пути
         localUpdatePath = directoryPath + "/" + currentGame + ".zip";
@@ -98,7 +98,7 @@ public class GameUpdater : MonoBehaviour
     IEnumerator CheckForUpdate()
     {
 
-        using (System.Net.WebClient client = new System.Net.WebClient())
+        using (WebClient client = new WebClient())
         {
             // Загружаем, не останавливая главный поток
             Task<string> versionTask = client.DownloadStringTaskAsync(versionUrl);
