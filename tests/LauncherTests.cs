@@ -69,9 +69,9 @@ public class LauncherTests : IDisposable
         return scene;
     }
 
-    string Install(string version)
+    string Install(string version, string name = "The-Main-Game")
     {
-        var game = Directory.CreateDirectory(root + "/The-Main-Game").FullName;
+        var game = Directory.CreateDirectory(root + "/" + name).FullName;
         File.WriteAllText(game + "/version.txt", version);
         return game;
     }
@@ -127,7 +127,7 @@ public class LauncherTests : IDisposable
         Assert.Equal("1.1", File.ReadAllText(root + "/The-Main-Game/version.txt"));
         updater.releasesUrl = github;
         scene.Click("The-Main-Game");
-        File.WriteAllText(Directory.CreateDirectory(root + "/Second-Game").FullName + "/version.txt", "0.3");
+        Install("0.3", "Second-Game");
         scene.loop.Post(_ => updater.StartUpdate(), null);
         Assert.True(Task.Run(() => scene.Click("Second-Game")).Wait(10000));
         Assert.Equal("0.3", File.ReadAllText(root + "/Second-Game/version.txt"));
